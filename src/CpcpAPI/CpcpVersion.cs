@@ -1,0 +1,7 @@
+namespace CpcpAPI
+{
+    internal class CpcpVersion
+    {
+        internal static readonly string versionNumber = "1.2.82";
+    }
+}
