@@ -1582,13 +1582,21 @@ namespace CpcpServiceLibrary
 
                 NetworkChange.NetworkAddressChanged += ipAddressChangedHandler;
 
-                nwListManager =
-                    (NetworkListManager)Activator.CreateInstance(Marshal.GetTypeFromCLSID(
-                    new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B")));
+                try
+                {
+                    nwListManager =
+                        (NetworkListManager)Activator.CreateInstance(Marshal.GetTypeFromCLSID(
+                        new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B")));
 
-                RegisterForNetworkManagerEvents();
-                RegisterForNetworkConnectionEvents();
-                RegisterForNetworkEvents();
+                    RegisterForNetworkManagerEvents();
+                    RegisterForNetworkConnectionEvents();
+                    RegisterForNetworkEvents();
+                }
+                catch (Exception ex)
+                {
+                    // Without the NLM the address change events above still trigger the rescans
+                    CpcpDevice.WriteLogEntry("AdapterChangeEvents: Network List Manager not available: " + ex.Message);
+                }
             }
 
             /*
@@ -1989,7 +1997,10 @@ namespace CpcpServiceLibrary
                 UnregisterForNetworkManagerEvents();
                 UnregisterForNetworkConnectionEvents();
                 UnregisterForNetworkEvents();
-                Marshal.FinalReleaseComObject(nwListManager);
+                if (nwListManager != null)
+                {
+                    Marshal.FinalReleaseComObject(nwListManager);
+                }
             }
 
         }   // AdapterChangeEvents class

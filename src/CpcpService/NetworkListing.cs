@@ -63,5 +63,10 @@ namespace NETWORKLIST
         void ConnectivityChanged([In] NLM_CONNECTIVITY newConnectivity);
     }
 
+    [ComImport, TypeIdentifier, Guid("DCB00000-570F-4A9B-8D69-199FDBA5723B")]
+    public interface NetworkListManager
+    {
+    }
+
     #endregion
 }

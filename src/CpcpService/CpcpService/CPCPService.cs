@@ -285,25 +285,25 @@ namespace CpcpServiceLibrary
                 //0x1FF = 000111111111 = this value indicates that the client app is providing all mandatory call backs
                 if (callbackFlags != 0x1FF)
                 {
-                    if ((callbackFlags & (uint)CallbackType.FOUND_APPLICATION_CB) == 0)
+                    if ((callbackFlags & (uint)CallbackFlags.FindApplication) == 0)
                         initParamsForApp.foundApplicationCB = null;
-                    if ((callbackFlags & (uint)CallbackType.FOUND_DEVICE_CB) == 0)
+                    if ((callbackFlags & (uint)CallbackFlags.FindDevice) == 0)
                         initParamsForApp.foundDeviceCB = null;
-                    if ((callbackFlags & (uint)CallbackType.RECEIVE_DATA_CB) == 0)
+                    if ((callbackFlags & (uint)CallbackFlags.ReceiveData) == 0)
                         initParamsForApp.receiveDataCB = null;
-                    if ((callbackFlags & (uint)CallbackType.RECEIVE_DATA_ASYNC_CB) == 0)
+                    if ((callbackFlags & (uint)CallbackFlags.ReceiveDataAsync) == 0)
                         initParamsForApp.receiveDataAsyncCB = null;
-                    if ((callbackFlags & (uint)CallbackType.RECEIVE_DATA_ASYNC_STATUS_CB) == 0)
+                    if ((callbackFlags & (uint)CallbackFlags.ReceiveDataAsyncStatus) == 0)
                         initParamsForApp.receiveDataAsyncStatusCB = null;
-                    if ((callbackFlags & (uint)CallbackType.RECEIVE_FILE_CB) == 0)
+                    if ((callbackFlags & (uint)CallbackFlags.ReceiveFile) == 0)
                         initParamsForApp.receiveFileCB = null;
-                    if ((callbackFlags & (uint)CallbackType.RECEIVE_FILE_STATUS_CB) == 0)
+                    if ((callbackFlags & (uint)CallbackFlags.ReceiveFileStatus) == 0)
                         initParamsForApp.receiveFileStatusCB = null;
-                    if ((callbackFlags & (uint)CallbackType.SEND_DATA_ASYNC_STATUS_CB) == 0)
+                    if ((callbackFlags & (uint)CallbackFlags.SendDataAsyncStatus) == 0)
                         initParamsForApp.sendDataAsyncStatusCB = null;
-                    if ((callbackFlags & (uint)CallbackType.SEND_FILE_ASYNC_STATUS_CB) == 0)
+                    if ((callbackFlags & (uint)CallbackFlags.SendFileAsyncStatus) == 0)
                         initParamsForApp.sendFileAsyncStatusCB = null;
-                    if ((callbackFlags & (uint)CallbackType.RETRIEVE_APPLICATION_METADATA) == 0)
+                    if ((callbackFlags & (uint)CallbackFlags.RetrieveApplicationMetadata) == 0)
                         initParamsForApp.retrieveApplicationMetadataCB = null;
 
 

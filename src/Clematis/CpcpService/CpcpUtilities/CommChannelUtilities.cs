@@ -1,4 +1,3 @@
-using CpcpUtilities.CpcpTrace;
 using System;
 using System.Collections.Generic;
 using System.Linq;
