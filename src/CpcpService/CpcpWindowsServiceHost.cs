@@ -1,4 +1,5 @@
 using System;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceProcess;
 using CpcpAPI;
@@ -61,8 +62,10 @@ namespace CpcpServiceLibrary
                     host.Open();
                     return;
                 }
-                catch (AddressAlreadyInUseException)
+                catch (Exception e) when (e is AddressAlreadyInUseException ||
+                    (e is SocketException && ((SocketException)e).SocketErrorCode == SocketError.AddressAlreadyInUse))
                 {
+                    // The address is in use (Mono reports it as a SocketException): move to the next dynamic port
                     host.Abort();
                     if (device.updatePort() != PortState.DYNAMIC_SUC)
                     {
