@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceProcess;
 using CpcpAPI;
 using CpcpUtilities;
@@ -54,9 +55,15 @@ namespace CpcpServiceLibrary
 
             while (true)
             {
+                Binding binding = serviceConfiguration.endpointBinding;
+                if (Type.GetType("Mono.Runtime") != null)
+                {
+                    CustomBinding withCallbackReplies = new CustomBinding(binding);
+                    withCallbackReplies.Elements.Insert(0, new CallbackReplyBindingElement());
+                    binding = withCallbackReplies;
+                }
                 host = new ServiceHost(serviceConfiguration.serviceInstance);
-                host.AddServiceEndpoint(serviceConfiguration.endpointContract,
-                    serviceConfiguration.endpointBinding, serviceConfiguration.endpointAddress);
+                host.AddServiceEndpoint(serviceConfiguration.endpointContract, binding, serviceConfiguration.endpointAddress);
                 try
                 {
                     host.Open();
