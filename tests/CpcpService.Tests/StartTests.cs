@@ -140,7 +140,7 @@ namespace CpcpService.Tests
         }
 
         [Fact]
-        public void StopNotifiesEveryConnectedClient()
+        public async Task StopNotifiesEveryConnectedClient()
         {
             TestServiceHost.WriteSettings(TestServiceHost.Port, 0);
             TestServiceHost host = TestServiceHost.Start();
@@ -152,7 +152,7 @@ namespace CpcpService.Tests
                 first.WaitFor("appNotifyShutdown");
                 second.WaitFor("appNotifyShutdown");
             }
-            stop.Wait();
+            await stop;
         }
     }
 }
