@@ -902,15 +902,17 @@ static void *search_thread(void *arg)
     }
     else
     {
-        for (i = 0; i <= count; i++)
+        FoundApplication_f found;
+        for (i = 0; i < count; i++)
         {
-            FoundApplication_f found = CALLBACK(job->sender, foundApplicationCB);
-            if (found != NULL && i < count)
+            found = CALLBACK(job->sender, foundApplicationCB);
+            if (found != NULL)
                 found(list[i].name, list[i].types, list[i].version, list[i].handle, job->id, CPCP_SUCCESS,
                       job->sender);
-            else if (found != NULL)
-                found(NULL, NULL, NULL, NULL, job->id, CPCP_TIMEOUT, job->sender);
         }
+        found = CALLBACK(job->sender, foundApplicationCB);
+        if (found != NULL)
+            found(NULL, NULL, NULL, NULL, job->id, CPCP_TIMEOUT, job->sender);
     }
     free(types);
     CamFreeApplicationListCs(list, count);
