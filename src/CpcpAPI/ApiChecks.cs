@@ -64,7 +64,7 @@ namespace CpcpUtilities
             string validatedUrl = prefix + myUri.Host;
 
             // If the port is specified in the incoming destination address, use that one.
-            if (destinationAddress.Contains(myUri.Host + ":" + myUri.Port))
+            if (destinationAddress.ToLowerInvariant().Contains(myUri.Host + ":" + myUri.Port))
             {
                 validatedUrl += ":" + myUri.Port;
             }

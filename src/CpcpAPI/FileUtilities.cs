@@ -29,7 +29,7 @@ namespace CpcpUtilities
             {
                 // Make sure the destination directory exists
                 string path = Path.GetDirectoryName(filePathAndName);
-                if (!Directory.Exists(path))
+                if (path != string.Empty && !Directory.Exists(path))
                 {
                     throw new ArgumentException("Specified file path does not exist.");
                 }

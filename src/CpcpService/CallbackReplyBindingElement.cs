@@ -185,7 +185,7 @@ namespace CpcpServiceLibrary
                     while (inner.TryReceive(DefaultReceiveTimeout, out message) && message != null)
                     {
                         BlockingCollection<Message> waiting;
-                        if (message.Headers.RelatesTo != null && replies.TryRemove(message.Headers.RelatesTo, out waiting))
+                        if (message.Headers.RelatesTo != null && replies.TryGetValue(message.Headers.RelatesTo, out waiting))
                         {
                             waiting.Add(message);
                         }
@@ -253,11 +253,12 @@ namespace CpcpServiceLibrary
                 awaited = null;
                 if (reply != null && replies.TryGetValue(reply, out waiting))
                 {
-                    if (waiting.TryTake(out message, Milliseconds(timeout)))
+                    bool taken = waiting.TryTake(out message, Milliseconds(timeout));
+                    replies.TryRemove(reply, out waiting);
+                    if (taken)
                     {
                         return message;
                     }
-                    replies.TryRemove(reply, out waiting);
                 }
                 else if (TryReceive(timeout, out message))
                 {

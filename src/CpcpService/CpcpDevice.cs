@@ -112,10 +112,13 @@ namespace CpcpServiceLibrary
             public static ChannelTracker GetShadowChannel(Guid deviceId)
             {
                 ChannelTracker channel = null;
-                int index = FindShadowChannel(deviceId);
-                if (index >= 0)
+                lock (ccmShadowList)
                 {
-                    channel = ccmShadowList[index];
+                    int index = FindShadowChannel(deviceId);
+                    if (index >= 0)
+                    {
+                        channel = ccmShadowList[index];
+                    }
                 }
                 return channel;
             }
@@ -465,11 +468,6 @@ namespace CpcpServiceLibrary
                     CpcpDevice.WriteLogEntry("Error in adding rules to the Windows firewall: " + e.Message);
                 }
 
-                /* initialize the service and update the configuration file --
-                 * doesn't account for missteps like initialize already called earlier
-                 */
-                cpcpSvc.Initialize(callbacks, deviceTypes, svcLoggingConfig, deviceHandle);
-
                 // Check to what the allowedChannels says
                 if (allowedChannels.channelType == CommChannelSelectionType.ANY_CHANNEL)
                 {
@@ -494,6 +492,11 @@ namespace CpcpServiceLibrary
                 {
                     throw new CpcpDeviceException("Invalid port number in allowedChannels");
                 }
+
+                /* initialize the service and update the configuration file --
+                 * doesn't account for missteps like initialize already called earlier
+                 */
+                cpcpSvc.Initialize(callbacks, deviceTypes, svcLoggingConfig, deviceHandle);
 
                 // Start the network monitor
                 networkMonitor = new NetworkMonitor(allowedChannels);
@@ -780,7 +783,7 @@ namespace CpcpServiceLibrary
         {
             try
             {
-                networkMonitor.Shutdown();
+                networkMonitor?.Shutdown();
                 cpcpSvc.svcInitiateShutdown();
             }
             catch (Exception e)
@@ -879,6 +882,7 @@ namespace CpcpServiceLibrary
             }
             catch (Exception)
             {
+                throw;
             }
 
             return added;
@@ -1923,6 +1927,7 @@ namespace CpcpServiceLibrary
                                         // Test for changed IP Addr
                                         if (oldIpAddress != newIpAddress)
                                         {
+                                            change.newState = ChannelState.IP_ADDRESS_CHANGED;
                                             change.newIpAddress = newIpAddress;
                                             change.newIpV4SubnetMask =
                                                 CommChannelUtilities.GetIpV4SubnetPrefixFromInterface(newIface);
@@ -1994,6 +1999,7 @@ namespace CpcpServiceLibrary
              */
             internal void Shutdown()
             {
+                NetworkChange.NetworkAddressChanged -= ipAddressChangedHandler;
                 UnregisterForNetworkManagerEvents();
                 UnregisterForNetworkConnectionEvents();
                 UnregisterForNetworkEvents();

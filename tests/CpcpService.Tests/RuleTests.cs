@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Net.NetworkInformation;
 using CpcpAPI;
 using CpcpUtilities;
 using Xunit;
@@ -12,6 +14,7 @@ namespace CpcpService.Tests
         {
             Assert.Equal("http://192.168.1.5:8080", ApiChecks.ValidateUrl("http://192.168.1.5:8080", "3702"));
             Assert.Equal("http://localhost:3702", ApiChecks.ValidateUrl("localhost", "3702"));
+            Assert.Equal("http://myhost:8080", ApiChecks.ValidateUrl("MyHost:8080", "3702"));
             Assert.Null(ApiChecks.ValidateUrl("ftp://localhost", "3702"));
             Assert.Null(ApiChecks.ValidateUrl("http://bad host:x", "3702"));
             Assert.Null(ApiChecks.ValidateUrl(null, "3702"));
@@ -32,6 +35,10 @@ namespace CpcpService.Tests
             Assert.False(CommChannelUtilities.IsValidIpAddress("fe80::1"));
             Assert.False(CommChannelUtilities.IsValidIpAddress("not an address"));
             Assert.False(CommChannelUtilities.IsValidIpAddress(null));
+
+            // The loopback adapter lists ::1 after 127.0.0.1
+            NetworkInterface loopback = NetworkInterface.GetAllNetworkInterfaces().First(a => a.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+            Assert.Equal("255.0.0.0", CommChannelUtilities.GetNetMaskFromInterface(loopback));
         }
     }
 }

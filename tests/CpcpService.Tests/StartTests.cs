@@ -85,7 +85,7 @@ namespace CpcpService.Tests
         public void MalformedConfigurationIsMovedAsideAndWrittenAfresh()
         {
             const string malformed = "<CpcpDeviceConfiguration><DeviceMetadata>";
-            File.Delete(TestServiceHost.ConfigurationFile + ".corrupted");
+            File.WriteAllText(TestServiceHost.ConfigurationFile + ".corrupted", "moved aside at an earlier start");
             File.WriteAllText(TestServiceHost.ConfigurationFile, malformed);
             TestServiceHost.WriteSettings(TestServiceHost.Port, 0);
             TestServiceHost host = TestServiceHost.Start();

@@ -1521,7 +1521,14 @@ namespace CpcpServiceLibrary
                     // Send a message to all attached applications
                     foreach (clientContext c in clientContextList)
                     {
-                        c.callbackContext.appNotifyShutdown();
+                        try
+                        {
+                            c.callbackContext.appNotifyShutdown();
+                        }
+                        catch (Exception e)
+                        {
+                            CpcpDevice.WriteLogEntry("svcInitiateShutdown exception: " + e.Message);
+                        }
                     }
                 }
 

@@ -66,7 +66,7 @@ namespace CpcpUtilities
             string FilePath = DeviceConfiguration.configurationFilePath;
             using(Microsoft.Win32.RegistryKey myKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
             {
-                Microsoft.Win32.RegistryKey subKey = myKey.OpenSubKey(DeviceConfiguration.cpcpKey);
+                using Microsoft.Win32.RegistryKey subKey = myKey.OpenSubKey(DeviceConfiguration.cpcpKey);
                 if (subKey != null)
                 {
                     string folder = (string)subKey.GetValue("SettingFolder");
@@ -92,13 +92,13 @@ namespace CpcpUtilities
                     return null;
                 }
 
-                System.IO.Stream stream = thisAssembly.GetManifestResourceStream(assemblyNamespace + ".CpcpDeviceConfiguration.xsd");
+                using System.IO.Stream stream = thisAssembly.GetManifestResourceStream(assemblyNamespace + ".CpcpDeviceConfiguration.xsd");
                 if (stream == null)
                 {
                     return null;
                 }
 
-                XmlReader schemaReader = XmlReader.Create(stream);
+                using XmlReader schemaReader = XmlReader.Create(stream);
                 if (schemaReader == null)
                 {
                     // Unable to read the configuration file schema.
@@ -115,8 +115,9 @@ namespace CpcpUtilities
                 
                 return xdoc;
             }
-            catch (Exception) // schema error
+            catch (Exception e) when (e is XmlException || e is XmlSchemaValidationException) // schema error
             {
+                System.IO.File.Delete(configurationFilePathName + ".corrupted");
                 System.IO.File.Move(configurationFilePathName, configurationFilePathName + ".corrupted");
                 return null;
             }

@@ -20,12 +20,14 @@ namespace CpcpUtilities
             // get the OS name, version and host name
             try
             {
-                ManagementObjectSearcher os = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-                foreach(ManagementObject queryObj in os.Get())
+                using ManagementObjectSearcher os = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+                using ManagementObjectCollection osResults = os.Get();
+                foreach(ManagementObject queryObj in osResults)
                 {
                     this.osName = queryObj["Caption"].ToString();
                     this.osVersion = queryObj["Version"].ToString();
                     this.deviceName = queryObj["CSName"].ToString();
+                    queryObj.Dispose();
                 }
             }
             catch(Exception)
@@ -38,11 +40,13 @@ namespace CpcpUtilities
             // get the manufacturer and model name
             try
             {
-                ManagementObjectSearcher cs = new ManagementObjectSearcher("SELECT * FROM  Win32_ComputerSystem ");
-                foreach (ManagementObject queryObj in cs.Get())
+                using ManagementObjectSearcher cs = new ManagementObjectSearcher("SELECT * FROM  Win32_ComputerSystem ");
+                using ManagementObjectCollection csResults = cs.Get();
+                foreach (ManagementObject queryObj in csResults)
                 {
                     this.manufacturer = queryObj["Manufacturer"].ToString();
                     this.modelName = queryObj["Model"].ToString();
+                    queryObj.Dispose();
                 }
             }
             catch(Exception)
@@ -54,11 +58,13 @@ namespace CpcpUtilities
             // get version and serial number
             try
             {
-                ManagementObjectSearcher bios = new ManagementObjectSearcher("SELECT * FROM  Win32_BIOS");
-                foreach (ManagementObject queryObj in bios.Get())
+                using ManagementObjectSearcher bios = new ManagementObjectSearcher("SELECT * FROM  Win32_BIOS");
+                using ManagementObjectCollection biosResults = bios.Get();
+                foreach (ManagementObject queryObj in biosResults)
                 {
                     this.firmwareVersion = queryObj["SMBIOSBIOSVersion"].ToString();
                     this.serialNumber = queryObj["SerialNumber"].ToString();
+                    queryObj.Dispose();
                 }
             }
             catch(Exception)

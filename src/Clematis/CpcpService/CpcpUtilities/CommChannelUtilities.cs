@@ -302,7 +302,11 @@ namespace CpcpUtilities
 
             foreach (UnicastIPAddressInformation additionalAddress in additionalAddresses)
             {
-                subnetMask = additionalAddress.IPv4Mask.ToString();
+                if (additionalAddress.Address.AddressFamily.Equals(AddressFamily.InterNetwork))
+                {
+                    subnetMask = additionalAddress.IPv4Mask.ToString();
+                    break;
+                }
             }
 
             return subnetMask;
@@ -590,15 +594,17 @@ namespace CpcpUtilities
             try
             {
                 string escapedAdapterId = (adapterId ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-                var networkConfigs = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID = '" + escapedAdapterId + "'");
+                using var networkConfigs = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID = '" + escapedAdapterId + "'");
+                using var results = networkConfigs.Get();
 
-                foreach (var adapter in networkConfigs.Get())
+                foreach (var adapter in results)
                 {
                     if (adapter["IPAddress"] != null)
                     {
                         string[] ipArray = (string[])adapter["IPAddress"];
                         ipv4Address = ipArray[0];
                     }
+                    adapter.Dispose();
                 }
             }
 
