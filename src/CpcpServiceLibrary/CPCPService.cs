@@ -283,27 +283,27 @@ namespace CpcpServiceLibrary
                 // Retrieve application metadata callback
                 initParamsForApp.retrieveApplicationMetadataCB = new CpcpUtilities.NativeMethods.RetrieveApplicationMetadata_f(RetrieveApplicationMetadataCInterface);
                 //0x1FF = 000111111111 = this value indicates that the client app is providing all mandatory call backs
-                if (callbackFlags != 0x1FF)
+                if (callbackFlags != CallbackFlags.AllFlags)
                 {
-                    if ((callbackFlags & (uint)CallbackFlags.FindApplication) == 0)
+                    if ((callbackFlags & CallbackFlags.FindApplication) == 0)
                         initParamsForApp.foundApplicationCB = null;
-                    if ((callbackFlags & (uint)CallbackFlags.FindDevice) == 0)
+                    if ((callbackFlags & CallbackFlags.FindDevice) == 0)
                         initParamsForApp.foundDeviceCB = null;
-                    if ((callbackFlags & (uint)CallbackFlags.ReceiveData) == 0)
+                    if ((callbackFlags & CallbackFlags.ReceiveData) == 0)
                         initParamsForApp.receiveDataCB = null;
-                    if ((callbackFlags & (uint)CallbackFlags.ReceiveDataAsync) == 0)
+                    if ((callbackFlags & CallbackFlags.ReceiveDataAsync) == 0)
                         initParamsForApp.receiveDataAsyncCB = null;
-                    if ((callbackFlags & (uint)CallbackFlags.ReceiveDataAsyncStatus) == 0)
+                    if ((callbackFlags & CallbackFlags.ReceiveDataAsyncStatus) == 0)
                         initParamsForApp.receiveDataAsyncStatusCB = null;
-                    if ((callbackFlags & (uint)CallbackFlags.ReceiveFile) == 0)
+                    if ((callbackFlags & CallbackFlags.ReceiveFile) == 0)
                         initParamsForApp.receiveFileCB = null;
-                    if ((callbackFlags & (uint)CallbackFlags.ReceiveFileStatus) == 0)
+                    if ((callbackFlags & CallbackFlags.ReceiveFileStatus) == 0)
                         initParamsForApp.receiveFileStatusCB = null;
-                    if ((callbackFlags & (uint)CallbackFlags.SendDataAsyncStatus) == 0)
+                    if ((callbackFlags & CallbackFlags.SendDataAsyncStatus) == 0)
                         initParamsForApp.sendDataAsyncStatusCB = null;
-                    if ((callbackFlags & (uint)CallbackFlags.SendFileAsyncStatus) == 0)
+                    if ((callbackFlags & CallbackFlags.SendFileAsyncStatus) == 0)
                         initParamsForApp.sendFileAsyncStatusCB = null;
-                    if ((callbackFlags & (uint)CallbackFlags.RetrieveApplicationMetadata) == 0)
+                    if ((callbackFlags & CallbackFlags.RetrieveApplicationMetadata) == 0)
                         initParamsForApp.retrieveApplicationMetadataCB = null;
 
 
@@ -1682,7 +1682,7 @@ namespace CpcpServiceLibrary
                                 currentFoundChannel.configuration.domainName;
 
                             // move to the next channel in the list
-                            nextItem = (IntPtr)((long)nextItem + Marshal.SizeOf(currentFoundChannel));
+                            nextItem = nextItem + Marshal.SizeOf(currentFoundChannel);
                           }
 
                         // free the channel list, channel properties and CpcpCommChannelDescription_t
@@ -1939,9 +1939,6 @@ namespace CpcpServiceLibrary
                     deviceName = defaultDeviceName;
                 }
 
-                // device types come from the types given at initialization
-                string deviceTypes = m_deviceTypes;
-
                 nativeDeviceMetadataStruct.commChannel.properties.enet.fqdn = IntPtr.Zero;
                 nativeDeviceMetadataStruct.commChannel.properties.wifi.ssid = IntPtr.Zero;
                 nativeDeviceMetadataStruct.commChannel.properties.wifi.fqdn = IntPtr.Zero;
@@ -1949,7 +1946,7 @@ namespace CpcpServiceLibrary
                 // Allocate native strings for all needed fields
                 nativeDeviceMetadataStruct.name = CopyToNative(deviceName);
 
-                nativeDeviceMetadataStruct.types = CopyToNative(deviceTypes);
+                nativeDeviceMetadataStruct.types = CopyToNative(m_deviceTypes);
 
                 nativeDeviceMetadataStruct.osName = CopyToNative(osName);
                 nativeDeviceMetadataStruct.osVersion = CopyToNative(osVersion);
@@ -2149,14 +2146,14 @@ namespace CpcpServiceLibrary
                             IntPtr appResponseBufferPointer = Marshal.AllocCoTaskMem(appResponseBuffer.Length);
                             Marshal.Copy(appResponseBuffer, 0, appResponseBufferPointer, appResponseBuffer.Length);
 
-                            rv = (CpcpError)NativeMethods.CamAllocAndCopyBufferCs(ref responseBuffer, appResponseBufferPointer, appResponseBuffer.Length);
+                            rv = NativeMethods.CamAllocAndCopyBufferCs(ref responseBuffer, appResponseBufferPointer, appResponseBuffer.Length);
                             Marshal.FreeCoTaskMem(appResponseBufferPointer);
 
                             Marshal.WriteInt32(responseBufferLength, appResponseBuffer.Length);
                         }
                         else
                         {
-                            Marshal.WriteInt32(responseBufferLength, (Int32)0);
+                            Marshal.WriteInt32(responseBufferLength, 0);
                         }
                     }
 
@@ -2359,13 +2356,13 @@ namespace CpcpServiceLibrary
                         {
                             IntPtr appResponseBufferPointer = Marshal.AllocCoTaskMem(appResponseBuffer.Length);
                             Marshal.Copy(appResponseBuffer, 0, appResponseBufferPointer, appResponseBuffer.Length);
-                            rv = (CpcpError)NativeMethods.CamAllocAndCopyBufferCs(ref responseBuffer, appResponseBufferPointer, appResponseBuffer.Length);
+                            rv = NativeMethods.CamAllocAndCopyBufferCs(ref responseBuffer, appResponseBufferPointer, appResponseBuffer.Length);
                             Marshal.FreeCoTaskMem(appResponseBufferPointer);
                             Marshal.WriteInt32(responseBufferLength, appResponseBuffer.Length);
                         }
                         else
                         {
-                            Marshal.WriteInt32(responseBufferLength, (Int32)0);
+                            Marshal.WriteInt32(responseBufferLength, 0);
                         }
                     }
 

@@ -421,7 +421,6 @@ namespace CpcpServiceLibrary
             {
                 // Check parameters and generate error if they are invalid
                 //
-                string deviceTypes = cpcpDeviceTypes;
                 if (!string.IsNullOrEmpty(deviceHandle) && !ApiChecks.IsGuid(deviceHandle))
                 {
                     throw new CpcpDeviceException("deviceHandle is not a proper UUID string");
@@ -496,7 +495,7 @@ namespace CpcpServiceLibrary
                 /* initialize the service and update the configuration file --
                  * doesn't account for missteps like initialize already called earlier
                  */
-                cpcpSvc.Initialize(callbacks, deviceTypes, svcLoggingConfig, deviceHandle);
+                cpcpSvc.Initialize(callbacks, cpcpDeviceTypes, svcLoggingConfig, deviceHandle);
 
                 // Start the network monitor
                 networkMonitor = new NetworkMonitor(allowedChannels);
@@ -693,7 +692,7 @@ namespace CpcpServiceLibrary
 
                             // move pointer to next record in array.
                             int recordSize = Marshal.SizeOf(commChannel);
-                            currentRec = (IntPtr)(currentRec + recordSize);
+                            currentRec = currentRec + recordSize;
                         }
                         NativeMethods.CamFreeCommChannelListCs(commChannelList, numChannelsInList);
                     }
@@ -845,7 +844,7 @@ namespace CpcpServiceLibrary
 
                         int ifacePrefix = CommChannelUtilities.GetIpV4SubnetPrefixFromInterface(iFace);
                         int channelPrefix = channel.IPv4SubnetPrefix;
-                        if (channelPrefix < 8 || channelPrefix != ifacePrefix)
+                        if (channelPrefix < CommChannelUtilities.MinimumSubnetPrefix || channelPrefix != ifacePrefix)
                         {
                             return false;
                         }
@@ -1043,8 +1042,7 @@ namespace CpcpServiceLibrary
             public static bool AddChannelToCcm(ref ChannelTracker channel, bool enableIt)
             {
                 DeviceCommChannel devChan = channel;
-                bool added = AddChannelToCcm(ref devChan, enableIt);
-                return added;
+                return AddChannelToCcm(ref devChan, enableIt);
             }
 
             public static bool AddChannelToCcm(ref DeviceCommChannel channel, bool enableIt)
@@ -1066,7 +1064,7 @@ namespace CpcpServiceLibrary
                     {
                         channelConfig.ipV4addr = channel.IPAddressV4;
                     }
-                    if (channel.IPv4SubnetPrefix < 8)  // in WCF x3 will always return 0
+                    if (channel.IPv4SubnetPrefix < CommChannelUtilities.MinimumSubnetPrefix)  // in WCF x3 will always return 0
                     {
                         return false;
                     }
@@ -1162,7 +1160,7 @@ namespace CpcpServiceLibrary
 
                     // Check for invalid subnet being fetched from WCF by error
                     // X3-specific fix -- on X3 for some reason, WCF will always return 0 for prefixlength
-                    if (channel.IPv4SubnetPrefix < 8)
+                    if (channel.IPv4SubnetPrefix < CommChannelUtilities.MinimumSubnetPrefix)
                     {
                         return CpcpError.CPCP_BAD_COMM_CHANNEL_STATE;
                     }
@@ -1334,14 +1332,10 @@ namespace CpcpServiceLibrary
                                     }
 
                                     // Refresh the addresses of the shadow channel
-                                    string ipv4 = CommChannelUtilities.GetIpV4AddressFromInterface(iFace);
-                                    string ipv6 = CommChannelUtilities.GetIpV6AddressFromInterface(iFace);
-                                    string domainname = CommChannelUtilities.GetDomainNameFromInterface(iFace);
-                                    string ssid = CommChannelUtilities.GetSsidFromInterface(iFace);
-                                    enableChan.IPAddressV4 = ipv4;
-                                    enableChan.IPAddressV6 = ipv6;
-                                    enableChan.DomainName = domainname;
-                                    enableChan.Ssid = ssid;
+                                    enableChan.IPAddressV4 = CommChannelUtilities.GetIpV4AddressFromInterface(iFace);
+                                    enableChan.IPAddressV6 = CommChannelUtilities.GetIpV6AddressFromInterface(iFace);
+                                    enableChan.DomainName = CommChannelUtilities.GetDomainNameFromInterface(iFace);
+                                    enableChan.Ssid = CommChannelUtilities.GetSsidFromInterface(iFace);
                                     // Inform CCM channel is enabled again
                                     CpcpError setret = InformCommChannelChange(enableChan,
                                         CommStateEvent.INTERFACE_CONNECTED);
