@@ -1647,14 +1647,14 @@ namespace CpcpServiceLibrary
                             // fill in the name string
                             ChannelList[i].name = "";
                             System.Guid guid;
-                            bool BSucceeded = CpcpUtilities.CommChannelUtilities.GetGuidFromDeviceName(currentFoundChannel.name, out guid);
+                            bool validGuid = CommChannelUtilities.GetGuidFromDeviceName(currentFoundChannel.name, out guid);
 
-                            if (BSucceeded)
+                            if (validGuid)
                             {
-                                NetworkInterface Interface = CpcpUtilities.CommChannelUtilities.GetInterfaceById(guid);
-                                if (Interface != null)
+                                NetworkInterface iFace = CommChannelUtilities.GetInterfaceById(guid);
+                                if (iFace != null)
                                 {
-                                    ChannelList[i].name = Interface.Name;
+                                    ChannelList[i].name = iFace.Name;
                                 }
                             }
 
@@ -1843,7 +1843,7 @@ namespace CpcpServiceLibrary
                 }
 
 
-                OSMetadataValues osmdsvc;
+                OSMetadataValues osMetadata;
                 string deviceName = null;
                 string osName = null;
                 string osVersion = null;
@@ -1859,19 +1859,19 @@ namespace CpcpServiceLibrary
                 string geoLocation = null;
 
                 //First get the OS value
-                osmdsvc = new OSMetadataValues();
+                osMetadata = new OSMetadataValues();
 
 
-                if (osmdsvc != null)
+                if (osMetadata != null)
                 {
-                    deviceName = osmdsvc.deviceName;
-                    manufacturer = osmdsvc.manufacturer;
-                    modelName = osmdsvc.modelName;
-                    modelNumber = osmdsvc.modelNumber;
-                    firmwareVersion = osmdsvc.firmwareVersion;
-                    geoLocation = osmdsvc.geoLocation;
-                    osName = osmdsvc.osName;
-                    osVersion = osmdsvc.osVersion;
+                    deviceName = osMetadata.deviceName;
+                    manufacturer = osMetadata.manufacturer;
+                    modelName = osMetadata.modelName;
+                    modelNumber = osMetadata.modelNumber;
+                    firmwareVersion = osMetadata.firmwareVersion;
+                    geoLocation = osMetadata.geoLocation;
+                    osName = osMetadata.osName;
+                    osVersion = osMetadata.osVersion;
 
                 }
                 //Check to see what callback returned and overwrite OSMetadataValues declared above 
@@ -2462,7 +2462,7 @@ namespace CpcpServiceLibrary
             if (string.IsNullOrEmpty(strItem))
                 return IntPtr.Zero;
 
-            IntPtr llMem;
+            IntPtr pNativeMem;
 
             try
             {
@@ -2471,8 +2471,8 @@ namespace CpcpServiceLibrary
                 tempBuffer.CopyTo(memberBuffer, 0);
                 memberBuffer[tempBuffer.Length] = 0; // null terminate
 
-                llMem = Marshal.AllocCoTaskMem(memberBuffer.Length);
-                Marshal.Copy(memberBuffer, 0, llMem, memberBuffer.Length);
+                pNativeMem = Marshal.AllocCoTaskMem(memberBuffer.Length);
+                Marshal.Copy(memberBuffer, 0, pNativeMem, memberBuffer.Length);
             }
             catch (Exception e)
             {
@@ -2481,7 +2481,7 @@ namespace CpcpServiceLibrary
             }
 
 
-            return llMem;
+            return pNativeMem;
 
         }
 

@@ -70,7 +70,7 @@ namespace CpcpServiceLibrary
             internal string instanceName;       // NetworkInterface instance name
             internal string deviceName;         // NetworkInterface instance ID (OSIdentifier)
             internal string newIpAddress;       // New IP address [Only if state == IP_ADDRESS_CHANGED]
-            internal int newIpV4SubnetMask;  // New IP v4 subnet mask
+            internal int newIpV4SubnetPrefix;  // New IP v4 subnet prefix
             internal ChannelState newState;     // New ChannelState
         }
 
@@ -451,13 +451,13 @@ namespace CpcpServiceLibrary
                     if (!firewallOpen)
                     {
                         Task.Factory.StartNew(() => {
-                            bool firewallStillClosed = false;
-                            while (!firewallStillClosed)
+                            bool rulesAdded = false;
+                            while (!rulesAdded)
                             {
                                 // this method will hang, thus we start it in its task
                                 firewallService.WaitForStatus(ServiceControllerStatus.Running);
 
-                                firewallStillClosed = AddFirewallRules();
+                                rulesAdded = AddFirewallRules();
                             }
                         });
                     }
@@ -1228,11 +1228,11 @@ namespace CpcpServiceLibrary
                         //
                         // Get the next channel change req out
                         //
-                        AdapterChangeRecord wi;
+                        AdapterChangeRecord changeRecord;
 
                         try
                         {
-                            wi = channelChanges.Take();
+                            changeRecord = channelChanges.Take();
                         }
 
                         catch (InvalidOperationException)
@@ -1247,7 +1247,7 @@ namespace CpcpServiceLibrary
                         //
                         Guid ifaceGuid;
                         bool validGuid = CommChannelUtilities.GetGuidFromDeviceName(
-                            wi.deviceName, out ifaceGuid);
+                            changeRecord.deviceName, out ifaceGuid);
                         if (!validGuid)
                         {
                             // Won't be a real OS NetworkInterface ID -- don't do anything
@@ -1258,7 +1258,7 @@ namespace CpcpServiceLibrary
                         // Process channel change dependent on the state change for the
                         // appropriate interface.
                         //
-                        switch (wi.newState)
+                        switch (changeRecord.newState)
                         {
                             case ChannelState.ADAPTER_DISABLED:
                             case ChannelState.ADAPTER_REMOVED:
@@ -1301,8 +1301,8 @@ namespace CpcpServiceLibrary
                                 }
 
                                 // Update ipaddress and netmask
-                                changeChan.IPAddressV4 = wi.newIpAddress;
-                                changeChan.IPv4SubnetPrefix = wi.newIpV4SubnetMask;
+                                changeChan.IPAddressV4 = changeRecord.newIpAddress;
+                                changeChan.IPv4SubnetPrefix = changeRecord.newIpV4SubnetPrefix;
 
                                 // Inform CCM of the new ipaddress and netmask, then update the shadowlist
                                 CpcpError ret = InformCommChannelChange(changeChan,
@@ -1352,7 +1352,7 @@ namespace CpcpServiceLibrary
 
                                 // This channel isn't in the shadow list -- add it to CCM and the shadow list
                                 //
-                                bool valid = ValidateChannelAddition(wi);
+                                bool valid = ValidateChannelAddition(changeRecord);
                                 if (!valid)
                                 {
                                     break;
@@ -1384,7 +1384,7 @@ namespace CpcpServiceLibrary
                                     //
                                     // Make sure channel adhears to application channel selection criteria.
                                     //
-                                    bool addIt = ValidateChannelAddition(wi);
+                                    bool addIt = ValidateChannelAddition(changeRecord);
                                     if (addIt)
                                     {
                                         // Confirm we have an NetworkInterface that we have been
@@ -1923,7 +1923,7 @@ namespace CpcpServiceLibrary
                                         {
                                             change.newState = ChannelState.IP_ADDRESS_CHANGED;
                                             change.newIpAddress = newIpAddress;
-                                            change.newIpV4SubnetMask =
+                                            change.newIpV4SubnetPrefix =
                                                 CommChannelUtilities.GetIpV4SubnetPrefixFromInterface(newIface);
 
                                             // Notify change has been detected

@@ -1,15 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.ServiceModel;
-using System.Runtime.InteropServices.ComTypes;
-
-using CpcpAPI;
-using CpcpServiceLibrary;
-
-using NETWORKLIST;
-using NetFwTypeLib;
-using System.Xml.Serialization;
-
 namespace CpcpUtilities
 {
     internal struct CallbackFlags

@@ -206,12 +206,12 @@ namespace CpcpUtilities
             // retrieve the adapter's addresses and properties
             IPInterfaceProperties adapterProperties = adapter.GetIPProperties();
 
-            foreach (IPAddressInformation addition in adapterProperties.UnicastAddresses)
+            foreach (IPAddressInformation addressInfo in adapterProperties.UnicastAddresses)
             {
 
-                if (addition.Address.AddressFamily.Equals(AddressFamily.InterNetwork))  // retrieve IPv4 adapterIp
+                if (addressInfo.Address.AddressFamily.Equals(AddressFamily.InterNetwork))  // retrieve IPv4 adapterIp
                 {
-                    adapterIp = addition.Address.ToString();
+                    adapterIp = addressInfo.Address.ToString();
                     break;
                 }
             }
@@ -242,19 +242,19 @@ namespace CpcpUtilities
             }
 
             string maskIp;
-            string mask_binarry_string;
+            string maskBinaryString;
 
             // convert mask into CIDR
             if (mask != null) //  if we were able to find the matching subnet
             {
                 maskIp = mask.ToString();
 
-                mask_binarry_string = "";
+                maskBinaryString = "";
                 foreach (var octet in maskIp.Split('.'))
                 {
-                    mask_binarry_string += Convert.ToString(Convert.ToByte(octet), 2);
+                    maskBinaryString += Convert.ToString(Convert.ToByte(octet), 2);
                 }
-                subnetPrefix = mask_binarry_string.Replace("0", string.Empty).Length;
+                subnetPrefix = maskBinaryString.Replace("0", string.Empty).Length;
             }
 
             return subnetPrefix;
@@ -271,12 +271,12 @@ namespace CpcpUtilities
             // retrieve the adapter's addresses and properties
             IPInterfaceProperties adapterProperties = adapter.GetIPProperties();
 
-            foreach (IPAddressInformation addition in adapterProperties.UnicastAddresses)
+            foreach (IPAddressInformation addressInfo in adapterProperties.UnicastAddresses)
             {
 
-                if (addition.Address.AddressFamily.Equals(AddressFamily.InterNetworkV6))  // retrieve IPv6 adapterIp
+                if (addressInfo.Address.AddressFamily.Equals(AddressFamily.InterNetworkV6))  // retrieve IPv6 adapterIp
                 {
-                    adapterIp = addition.Address.ToString();
+                    adapterIp = addressInfo.Address.ToString();
                     break;
                 }
             }
@@ -298,13 +298,13 @@ namespace CpcpUtilities
             string subnetMask = "";
 
             // retrieve the adapter's addresses and properties
-            UnicastIPAddressInformationCollection additionalAddresses = adapter.GetIPProperties().UnicastAddresses;
+            UnicastIPAddressInformationCollection unicastAddresses = adapter.GetIPProperties().UnicastAddresses;
 
-            foreach (UnicastIPAddressInformation additionalAddress in additionalAddresses)
+            foreach (UnicastIPAddressInformation unicastAddress in unicastAddresses)
             {
-                if (additionalAddress.Address.AddressFamily.Equals(AddressFamily.InterNetwork))
+                if (unicastAddress.Address.AddressFamily.Equals(AddressFamily.InterNetwork))
                 {
-                    subnetMask = additionalAddress.IPv4Mask.ToString();
+                    subnetMask = unicastAddress.IPv4Mask.ToString();
                     break;
                 }
             }
@@ -384,7 +384,7 @@ namespace CpcpUtilities
                     }
                 case NetworkInterfaceType.Wireless80211:
                     {
-                        channelType = CpcpAPI.CommChannelType.WIFI; ;
+                        channelType = CpcpAPI.CommChannelType.WIFI;
                         break;
                     }
                 case NetworkInterfaceType.Slip:
@@ -480,7 +480,7 @@ namespace CpcpUtilities
 
                     // Filter for Channel Type
                     bool filterType = false;
-                    bool tmp = false;
+                    bool ipMatches = false;
 
                     filterType = IsChannelTypeInSelectionType(chType, channelType);
 
@@ -492,20 +492,20 @@ namespace CpcpUtilities
                     if (!filterIpAddress)
                     {
                         // User has not picked IP Address for filtering
-                        tmp = true;
+                        ipMatches = true;
                     }
                     else
                     {
                         if (ipAddress == adapterIp)
                         {
-                            tmp = true;
+                            ipMatches = true;
                         }
                     }
 
 
                     if (filterType) // Filtered based on Channel Type
                     {
-                        if (tmp) // Filtered based on IP Address
+                        if (ipMatches) // Filtered based on IP Address
                         {
                             dhcpClientAdapterList.Add(adapter);
                         }
